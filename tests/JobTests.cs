@@ -20,10 +20,10 @@ public class JobTests
         Console.SetOut(Log);
     }
 
-    // The example's host: Ragnar, the local player at the origin, on a listen server with the plugins loaded.
-    internal static World Host(out Player ragnar)
+    // As the example: Ragnar, the local player at the origin, on a listen server or a client, the plugins loaded.
+    internal static World Load(bool isServer, out Player ragnar)
     {
-        var world = new World(true);
+        var world = new World(isServer);
         ragnar = world.AddPlayer("Ragnar", Vector3.zero);
         Player.m_localPlayer = ragnar;
         world.LoadPlugins();
@@ -35,7 +35,7 @@ public class JobTests
     [Fact]
     public void LoadBindsTheKeysAndPatchesUntilUnload()
     {
-        var world = Host(out _);
+        var world = Load(true, out _);
         Assert.Equal(KeyCode.H, world.Recall.Config.Bind("General", "RecallShortcut", default(KeyboardShortcut), "").Value.MainKey);
         Assert.Equal(KeyCode.G, world.Advance.Config.Bind("General", "AdvanceKey", default(KeyboardShortcut), "").Value.MainKey);
         Assert.Contains("[Info   :Follower Recall] Follower Recall 1.0.1 loaded", Log.ToString());
@@ -52,7 +52,7 @@ public class JobTests
     [Fact]
     public void HostRecallsItsTamedFollowersLoadedOrNot()
     {
-        using var world = Host(out var ragnar);
+        using var world = Load(true, out var ragnar);
         var near = world.AddCreature("Wolf", new Vector3(12f, 0f, 9f), ragnar, true);
         var far = world.AddCreature("Wolf", new Vector3(400f, 0f, -250f), ragnar, true);
         var unloaded = world.AddUnloaded("Wolf", new Vector3(-1200f, 0f, 900f), "Ragnar");
@@ -77,7 +77,7 @@ public class JobTests
     [Fact]
     public void ServerResolvesAClientsRequest()
     {
-        using var world = Host(out _);
+        using var world = Load(true, out _);
         var bjorn = world.AddPlayer("Bjorn", new Vector3(50f, 0f, 0f));
         ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = 2L, m_characterID = bjorn.GetZDOID() });
         var wolf = world.AddCreature("Wolf", new Vector3(80f, 0f, 0f), bjorn, true);
@@ -100,10 +100,7 @@ public class JobTests
     [Fact]
     public void ClientAsksTheServerAndAppliesItsAnswer()
     {
-        using var world = new World(false);
-        var ragnar = world.AddPlayer("Ragnar", Vector3.zero);
-        Player.m_localPlayer = ragnar;
-        world.LoadPlugins();
+        using var world = Load(false, out var ragnar);
         var wolf = world.AddCreature("Wolf", new Vector3(12f, 0f, 9f), ragnar, true);
 
         world.Frame("H");
@@ -132,7 +129,7 @@ public class JobTests
     [Fact]
     public void RecalledFollowerDoesNotFightFor5Seconds()
     {
-        using var world = Host(out var ragnar);
+        using var world = Load(true, out var ragnar);
         var wolf = world.AddCreature("Wolf", new Vector3(2f, 0f, 2f), ragnar, true);
         var boar = world.AddCreature("Boar", new Vector3(12f, 0f, 12f), null, false);
         var ai = wolf.GetComponent<MonsterAI>();
@@ -151,7 +148,7 @@ public class JobTests
     [Fact]
     public void AdvanceMovesFollowersAlongTheLookDirectionFor3Seconds()
     {
-        using var world = Host(out var ragnar);
+        using var world = Load(true, out var ragnar);
         ragnar.m_lookDir = new Vector3(1f, 0f, 0f);
         var wolf = world.AddCreature("Wolf", new Vector3(0f, 0f, 2f), ragnar, true);
 
@@ -166,7 +163,7 @@ public class JobTests
     [Fact]
     public void GamepadCombinationsCommandOnceAndHideTheirButtons()
     {
-        using var world = Host(out var ragnar);
+        using var world = Load(true, out var ragnar);
         var wolf = world.AddCreature("Wolf", new Vector3(0f, 0f, 2f), ragnar, true);
 
         world.Frame("LT+X+B");
