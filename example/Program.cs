@@ -110,7 +110,6 @@ public sealed class World : IDisposable
     public void Frame(string input)
     {
         Time.frameCount++;
-        Time.deltaTime = FrameSeconds;
         Time.unscaledTime += FrameSeconds;
         Input.keysDown.Clear();
         ZInput.instance.m_heldPaths.Clear();

@@ -47,7 +47,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime;
-        public static float deltaTime;
         public static int frameCount;
     }
 
@@ -149,7 +148,7 @@ namespace UnityEngine
 
     public static class LayerMask
     {
-        private static readonly string[] Layers = { "Default", "static_solid", "Default_small", "piece", "terrain", "vehicle", "character" };
+        private static readonly string[] Layers = { "Default", "static_solid", "Default_small", "piece", "terrain", "vehicle" };
 
         public static int GetMask(params string[] layerNames)
         {
