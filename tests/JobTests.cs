@@ -35,7 +35,7 @@ public class JobTests
     [Fact]
     public void LoadBindsTheKeysAndPatchesUntilUnload()
     {
-        var world = Load(true, out _);
+        using var world = Load(true, out _);
         Assert.Equal(KeyCode.H, world.Recall.Config.Bind("General", "RecallShortcut", default(KeyboardShortcut), "").Value.MainKey);
         Assert.Equal(KeyCode.G, world.Advance.Config.Bind("General", "AdvanceKey", default(KeyboardShortcut), "").Value.MainKey);
         Assert.Contains("[Info   :Follower Recall] Follower Recall 1.0.1 loaded", Log.ToString());
