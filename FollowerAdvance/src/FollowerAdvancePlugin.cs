@@ -7,8 +7,8 @@ using UnityEngine;
 
 namespace Zenberen.FollowerCommands
 {
-    [BepInPlugin("zenberen.FollowerAdvance", "Follower Advance", "1.0.1")]
-    [BepInDependency("zenberen.FollowerRecall", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInPlugin(PluginGuid, "Follower Advance", "1.0.1")]
+    [BepInDependency(FollowerRecallPlugin.PluginGuid, BepInDependency.DependencyFlags.HardDependency)]
     public sealed class FollowerAdvancePlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "zenberen.FollowerAdvance";
