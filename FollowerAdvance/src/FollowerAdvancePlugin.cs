@@ -93,8 +93,7 @@ namespace Zenberen.FollowerCommands
             if (tameable != null && tameable.HaveRider()) { return; }
             // Let Valheim own combat, aggro, terrain, landing and stop behavior.
             if (ai.GetTargetCreature() != null || ai.GetStaticTarget() != null) { return; }
-            Vector3 lookDirection = player.GetLookDir();
-            MoveMethod.Invoke(ai, new object[] { lookDirection, true });
+            MoveMethod.Invoke(ai, new object[] { player.GetLookDir(), true });
         }
 
         internal static void AfterAiUpdate(MonsterAI ai, bool updated)

@@ -231,7 +231,6 @@ namespace Zenberen.FollowerCommands
                 if (!IsFinite(origin) || (origin - playerZDO.GetPosition()).sqrMagnitude > 10.0f * 10.0f) return;
 
                 var points = request.Points;
-                var loaded = request.Loaded;
                 var objects = ObjectsField.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO>;
                 if (objects == null) throw new InvalidOperationException("Cannot enumerate world ZDOs.");
                 var selected = new List<ZDO>();
@@ -246,7 +245,7 @@ namespace Zenberen.FollowerCommands
                     var selectedNow = followTarget != null
                         ? followTarget.GetComponent<Player>() != null && followTarget.GetComponent<Player>().GetZDOID() == playerID
                         : IsSavedFollower(zdo, playerName);
-                    if (!selectedNow && followTarget == null && zdo.GetOwner() == sender && loaded.Contains(zdo.m_uid))
+                    if (!selectedNow && followTarget == null && zdo.GetOwner() == sender && request.Loaded.Contains(zdo.m_uid))
                         selectedNow = true;
                     if (selectedNow) selected.Add(zdo);
                 }
@@ -333,10 +332,9 @@ namespace Zenberen.FollowerCommands
             {
                 foreach (var recall in DecodeApply(packet, Time.unscaledTime))
                 {
-                    Recall existing;
                     // On a listen/single-player host the received batch describes the same
                     // recall created during resolution. Keep the existing entry and its Applied state.
-                    if (ZNet.instance.IsServer() && recalls.TryGetValue(recall.Id, out existing)) continue;
+                    if (ZNet.instance.IsServer() && recalls.ContainsKey(recall.Id)) continue;
                     recalls[recall.Id] = recall;
                 }
             }
