@@ -506,7 +506,7 @@ namespace Zenberen.FollowerCommands
     public static class NativeGamepad
     {
         private static readonly ComboState State = new ComboState();
-        private static readonly MethodInfo TakeInput = typeof(Player).GetMethod(
+        private static readonly MethodInfo TakeInputMethod = typeof(Player).GetMethod(
             "TakeInput", BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
         public static bool ConsumeAdvance()
@@ -528,9 +528,9 @@ namespace Zenberen.FollowerCommands
 
         public static bool CanTakeInput(Player player)
         {
-            if (player == null || player.IsDead() || player.IsTeleporting() || Hud.instance == null || TakeInput == null)
+            if (player == null || player.IsDead() || player.IsTeleporting() || Hud.instance == null || TakeInputMethod == null)
                 return false;
-            try { return (bool)TakeInput.Invoke(player, null); }
+            try { return (bool)TakeInputMethod.Invoke(player, null); }
             catch (TargetInvocationException) { return false; }
         }
 
